@@ -116,6 +116,7 @@ namespace StarDotNet
             {
                 if (isStream)
                 {
+                    Socket s = null;
                     try
                     {
                         IPAddress serverIPAddr;
@@ -125,7 +126,7 @@ namespace StarDotNet
                             serverIPAddr = ipAddr[0];
                         }
                         IPEndPoint ep = new IPEndPoint(serverIPAddr, parsedUri.Port);
-                        Socket s = new Socket(ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+                        s = new Socket(ep.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                         bw.ReportProgress(0, "Connecting to " + ep.ToString() + ".");
                         s.Connect(ep);
                         bw.ReportProgress(0, "Connected to " + ep.ToString() + ".");
@@ -154,8 +155,8 @@ namespace StarDotNet
                                     }
                                     i += 2;
                                     MemoryStream ms = new MemoryStream(buffer, j, i - j);
-                                    Bitmap bitmap = (Bitmap)Image.FromStream(ms);
-                                    bw.ReportProgress(0, (object)bitmap.Clone());
+                                    using (Bitmap bitmap = (Bitmap)Image.FromStream(ms))
+                                        bw.ReportProgress(0, (object)bitmap.Clone());
                                     byte[] overflow = frame.ToArray();
                                     try
                                     {
@@ -177,6 +178,8 @@ namespace StarDotNet
                     }
                     catch (System.Exception ex)
                     {
+                        if (s != null)
+                            s.Close();
                         string str = ex.ToString();
                         bw.ReportProgress(0, str);
                         Thread.Sleep(2000); // Avoid thrashing
@@ -184,12 +187,13 @@ namespace StarDotNet
                 }
                 else
                 {
+                    HttpWebResponse res = null;
                     try
                     {
-                        bw.ReportProgress(0, "Connecting to " + m_url.ToString() + ".");
+                        bw.ReportProgress(0, "Connecting to " + uri + ".");
 
-                        HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(m_url);
-                        HttpWebResponse res = (HttpWebResponse)wr.GetResponse();
+                        HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(uri);
+                        res = (HttpWebResponse)wr.GetResponse();
                         Stream stream = res.GetResponseStream();
                         MemoryStream frame = new MemoryStream();
                         bool eof = false;
@@ -221,8 +225,8 @@ namespace StarDotNet
                                     }
                                     i += 2;
                                     MemoryStream ms = new MemoryStream(buffer, j, i - j);
-                                    Bitmap bitmap = (Bitmap)Image.FromStream(ms);
-                                    bw.ReportProgress(0, (object)bitmap.Clone());
+                                    using (Bitmap bitmap = (Bitmap)Image.FromStream(ms))
+                                        bw.ReportProgress(0, (object)bitmap.Clone());
                                     byte[] overflow = frame.ToArray();
                                     try
                                     {
@@ -251,6 +255,8 @@ namespace StarDotNet
                     }
                     catch (System.Exception ex)
                     {
+                        if (res != null)
+                            res.Close();
                         string str = ex.ToString();
                         bw.ReportProgress(0, str);
                         Thread.Sleep(5000); // Avoid thrashing
@@ -276,7 +282,10 @@ namespace StarDotNet
             {
                 if (e.UserState.GetType().Equals(typeof(System.Drawing.Bitmap)))
                 {
+                    Image previous = pictureBox1.Image;
                     pictureBox1.Image = (System.Drawing.Bitmap)e.UserState;
+                    if (previous != null)
+                        previous.Dispose();
                     pictureBox1.Refresh();
                     updateStatus();
                 }

@@ -54,9 +54,11 @@ namespace StarDotNet.Tests
             }
         }
 
+        private Bitmap Picture { get { return m_image.Controls.OfType<PictureBox>().Single().Image as Bitmap; } }
+
         private bool Shows(Color colour)
         {
-            Bitmap picture = m_image.Controls.OfType<PictureBox>().Single().Image as Bitmap;
+            Bitmap picture = Picture;
             if (picture == null)
                 return false;
             Color shown = picture.GetPixel(picture.Width / 2, picture.Height / 2);
@@ -92,6 +94,9 @@ namespace StarDotNet.Tests
         {
             Play("http://127.0.0.1:" + m_red.HttpPort + "/video");
             WaitForFrames(Color.Red);
+            Bitmap first = Picture;
+            WaitFor(() => Picture != first, "the next frame");
+            Assert.Throws<ArgumentException>(() => first.Width); // the frame it replaced is released
         }
 
         [Fact]
@@ -116,6 +121,22 @@ namespace StarDotNet.Tests
             Play("http://127.0.0.1:" + m_red.HttpPort + "/snapshot.jpg");
             WaitFor(() => Shows(Color.Red) && Status == "Connection closed.", "the snapshot, then the end of the response");
             WaitFor(() => m_statuses.Any(status => status.StartsWith("Frame 2;")), "the snapshot after connecting again");
+
+            // A frame that won't decode shows the error, and the response is closed, not left open.
+            TcpListener camera = new TcpListener(IPAddress.Loopback, 0);
+            camera.Start();
+            Play("http://127.0.0.1:" + ((IPEndPoint)camera.LocalEndpoint).Port + "/video");
+            using (TcpClient client = camera.AcceptTcpClient())
+            {
+                NetworkStream stream = client.GetStream();
+                byte[] reply = System.Text.Encoding.GetEncoding(28591).GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\n" +
+                    "Content-Type: multipart/x-mixed-replace; boundary=frame\r\n\r\n--frame\r\n\r\n\xFF\xD8\0\xFF\xD9");
+                stream.Write(reply, 0, reply.Length);
+                WaitFor(() => Status.Contains("Exception"), "the decode error");
+                stream.ReadTimeout = 5000;
+                while (stream.Read(reply, 0, reply.Length) > 0) { } // the request, then the close
+            }
+            camera.Stop();
         }
 
         [Fact]
