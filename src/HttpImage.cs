@@ -156,7 +156,7 @@ namespace StarDotNet
                                     i += 2;
                                     MemoryStream ms = new MemoryStream(buffer, j, i - j);
                                     using (Bitmap bitmap = (Bitmap)Image.FromStream(ms))
-                                        bw.ReportProgress(0, (object)bitmap.Clone());
+                                        bw.ReportProgress(0, bitmap.Clone());
                                     byte[] overflow = frame.ToArray();
                                     try
                                     {
@@ -166,8 +166,7 @@ namespace StarDotNet
                                     }
                                     catch (System.Exception ex)
                                     {
-                                        string str = ex.ToString();
-                                        bw.ReportProgress(0, str);
+                                        bw.ReportProgress(0, ex.ToString());
                                     }
                                     break;
                                 }
@@ -180,8 +179,7 @@ namespace StarDotNet
                     {
                         if (s != null)
                             s.Close();
-                        string str = ex.ToString();
-                        bw.ReportProgress(0, str);
+                        bw.ReportProgress(0, ex.ToString());
                         Thread.Sleep(2000); // Avoid thrashing
                     }
                 }
@@ -226,7 +224,7 @@ namespace StarDotNet
                                     i += 2;
                                     MemoryStream ms = new MemoryStream(buffer, j, i - j);
                                     using (Bitmap bitmap = (Bitmap)Image.FromStream(ms))
-                                        bw.ReportProgress(0, (object)bitmap.Clone());
+                                        bw.ReportProgress(0, bitmap.Clone());
                                     byte[] overflow = frame.ToArray();
                                     try
                                     {
@@ -236,8 +234,7 @@ namespace StarDotNet
                                     }
                                     catch (System.Exception ex)
                                     {
-                                        string str = ex.ToString();
-                                        bw.ReportProgress(0, str);
+                                        bw.ReportProgress(0, ex.ToString());
                                     }
                                     break;
                                 }
@@ -248,8 +245,7 @@ namespace StarDotNet
                         res.Close();
                         if (!bw.CancellationPending)
                         {
-                            string str = "Connection closed.";
-                            bw.ReportProgress(0, str);
+                            bw.ReportProgress(0, "Connection closed.");
                             Thread.Sleep(2000); // Avoid thrashing
                         }
                     }
@@ -257,8 +253,7 @@ namespace StarDotNet
                     {
                         if (res != null)
                             res.Close();
-                        string str = ex.ToString();
-                        bw.ReportProgress(0, str);
+                        bw.ReportProgress(0, ex.ToString());
                         Thread.Sleep(5000); // Avoid thrashing
                     }
                 }
